@@ -1,0 +1,3 @@
+namespace StingrayDbMasking.Models;
+
+public enum ColumnCategory { Other, Text, Numeric }

@@ -1,0 +1,3 @@
+namespace StingrayDbMasking.Models;
+
+public enum DatabaseProviderType { SqlServer }

@@ -1,0 +1,7 @@
+namespace StingrayDbMasking.Models;
+
+public sealed class MaskingProfile
+{
+    public MaskingScope Scope { get; init; }
+    public List<MaskingRule> Rules { get; init; } = [];
+}

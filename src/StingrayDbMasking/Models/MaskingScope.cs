@@ -1,0 +1,3 @@
+namespace StingrayDbMasking.Models;
+
+public enum MaskingScope { SelectedColumns, AllColumns }
