@@ -266,7 +266,7 @@ public sealed class SqlServerMaskingProvider : MaskingProviderBase
         }
         else s.Warnings.Add("Database-wide UNMASK grants are left in place because other masks may rely on them. Revoke them manually if no longer needed.");
 
-        if (s.Statements.Count == 0)
+        if (!s.Statements.Any(st => st.Sql.EndsWith("DROP MASKED;")))
             s.Warnings.Add("No masked columns of this profile were found in the database.");
         return s;
     }
