@@ -166,7 +166,7 @@ public sealed class SqlServerMaskingProvider : MaskingProviderBase
                 $"Mask {rule.Key} with {function}"));
         }
 
-        var affectedTables = rules.Select(r => (r.Item1.Schema, r.Item1.Table)).Distinct().ToList();
+        var affectedTables = rules.Select(r => (r.Rule.Schema, r.Rule.Table)).Distinct().ToList();
         // Throws if AllUsers has two names that differ only in case.
         var byName = plan.AllUsers.ToDictionary(u => u.Name, StringComparer.OrdinalIgnoreCase);
 
