@@ -134,7 +134,7 @@ public sealed class SqlServerMaskingProvider : MaskingProviderBase
             current.User == "dbo" ? "database owner (dbo)" :
             current.DbOwner ? "member of db_owner" :
             current.Control ? "CONTROL permission on the database" :
-            current.Unmask ? "UNMASK permission (direct or through a role)" : (string?)null;
+            current.Unmask ? "UNMASK permission (direct or through a role)" : null;
 
         // The connection user replaces its own row if it was listed, or is inserted first. The
         // built-in dbo is filtered out above, so it always takes the insert path.
@@ -174,7 +174,7 @@ public sealed class SqlServerMaskingProvider : MaskingProviderBase
         {
             // Users not found in AllUsers still get GRANT/DENY statements; they just get no
             // warnings.
-            var known = byName.TryGetValue(user, out var dbUser) ? dbUser : null;
+            var known = byName.GetValueOrDefault(user);
             // The connection user gets no statements, only a warning, so the script never changes
             // the permissions it runs under.
             if (known?.IsConnectionUser == true)
